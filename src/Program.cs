@@ -10,7 +10,7 @@ namespace BrateRel {
         private static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
         /// <summary>
         /// Changing these bytes makes every existing file fail to decrypt, so each request then
-        /// gets the error reply.
+        /// gets the error reply, except clear, which overwrites the file.
         /// </summary>
         private static readonly byte[] Entropy = Encoding.UTF8.GetBytes("SYDEDOR-eBay-Agent-DPAPI-v1");
 
@@ -22,7 +22,7 @@ namespace BrateRel {
                 // A missing "key" becomes the empty string, which is stored and looked up like any
                 // other key.
                 string key = Convert.ToString(request.ContainsKey("key") ? request["key"] : "");
-                var values = Read(path);
+                var values = op == "clear" ? new Dictionary<string, string>() : Read(path);
                 if (op == "get") {
                     Reply(new Dictionary<string, object> {{"found", values.ContainsKey(key)}, {"value", values.ContainsKey(key)?values[key]:null}});
                 } else if (op == "set") {

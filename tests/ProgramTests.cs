@@ -55,6 +55,9 @@ namespace BrateRel.Tests {
             Assert.Equal(Ok, Run("clear"));
             Assert.Equal(Absent, Run("get", "user"));
             Assert.True(File.Exists(Store));
+            File.WriteAllText(Store, "{\"user\":\"alice\"}");
+            Assert.Equal(Ok, Run("clear"));
+            Assert.Equal(Absent, Run("get", "user"));
         }
 
         [Fact]
